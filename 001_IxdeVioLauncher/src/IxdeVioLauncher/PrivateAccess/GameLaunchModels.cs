@@ -1,0 +1,7 @@
+namespace syrerio.PrivateAccess;
+
+internal enum GameLoginOutcome
+{
+    Verified,
+    ClosedBeforeLogin
+}
