@@ -100,7 +100,7 @@ namespace syrerio
             try
             {
                 string localVersion = GetCurrentVersion();
-                string versionUrl = "https://files.launcher-host.example/launcher/version.json";
+                string versionUrl = LauncherSettings.LauncherVersionUrl;
 
                 string response = await _httpClient.GetStringAsync(versionUrl);
 

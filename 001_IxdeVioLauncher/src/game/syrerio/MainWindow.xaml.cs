@@ -20,9 +20,11 @@ namespace syrerio
     public partial class MainWindow : Window
     {
         private static readonly HttpClient _httpClient = new HttpClient();
+        private readonly bool _tekGiris;
 
-        public MainWindow()
+        public MainWindow(string[] args)
         {
+            _tekGiris = args.Contains("--single-intro");
             InitializeComponent();
             Loaded += MainWindow_Loaded;
         }
@@ -44,7 +46,7 @@ namespace syrerio
         {
             try
             {
-                string cevap = await _httpClient.GetStringAsync("https://files.launcher-host.example/launcher/config.json");
+                string cevap = await _httpClient.GetStringAsync(LauncherSettings.LauncherConfigUrl);
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var config = JsonSerializer.Deserialize<LauncherConfigResponse>(cevap, options);
 
@@ -153,6 +155,7 @@ namespace syrerio
 
         private void ArkaPlanVideo_MediaEnded(object sender, RoutedEventArgs e)
         {
+            if (_tekGiris) return;
             ArkaPlanVideo.Position = TimeSpan.Zero;
             ArkaPlanVideo.Play();
         }
