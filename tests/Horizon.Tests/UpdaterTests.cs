@@ -81,7 +81,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(("updated", "1.0.0", null), (first.Status, first.Version, first.BackupDirectory));
         Assert.Equal(Path.Combine(root, "install", "launcher", "syrerio.exe"), first.LauncherExecutable);
         Assert.Equal("syrerio.exe 1.0.0", Installed());
-        Assert.Equal("1.0.0", Installed("version.txt"));
+        Assert.Equal(("1.0.0", "{\"files\":[]}"), (Installed("version.txt"), Installed("game-client/manifest.json")));
         Assert.Equal(progress.OrderBy(v => v), progress);
 
         Publish("1.1.0");

@@ -13,7 +13,7 @@ internal static class HorizonServerPackService
 {
     internal const string FileName = "Horizon-Skyblock.zip";
     internal const string Resource = "Horizon.ServerPack";
-    internal const string Sha256 = "23dfb3d9b8917ad471dd502ffc2062a2c0f1657bb94b491fa7afb045da42a279";
+    internal const string Sha256 = "172f469b9ca2f844a8f31986f1ce04cae052dfbb0aaf5b25775c3e08c0c776a7";
 
     internal static void Ensure(string gameDirectory)
     {
