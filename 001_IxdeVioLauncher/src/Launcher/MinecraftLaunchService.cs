@@ -42,17 +42,14 @@ internal static class MinecraftLaunchService
         var lease = GameInstanceLease.Take(session.UserId, () =>
             Process.Start(start) ?? throw new InvalidOperationException("Minecraft başlatılamadı."));
         var game = lease.Game;
-        game.EnableRaisingEvents = true;
-        game.Exited += (_, _) =>
-        {
-            bridge.GameExited();
-            lease.Dispose();
-        };
-        if (game.HasExited)
+        void Ended()
         {
             bridge.GameExited();
             lease.Dispose();
         }
+        game.EnableRaisingEvents = true;
+        game.Exited += (_, _) => Ended();
+        if (game.HasExited) Ended();
         await MinecraftWindowReadiness.WaitAsync(game);
         if (!PerformanceSettingsService.IsFullscreen(gameDir))
             await MinecraftWindowReadiness.MaximizeAsync(game);
