@@ -83,12 +83,16 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("syrerio.exe 1.0.0", Installed());
         Assert.Equal(("1.0.0", "{\"files\":[]}"), (Installed("version.txt"), Installed("game-client/manifest.json")));
         Assert.Equal(progress.OrderBy(v => v), progress);
+        Directory.CreateDirectory(Path.Combine(root, "install", "launcher", "runtime", "java", "bin"));
+        File.WriteAllText(Path.Combine(root, "install", "launcher", "runtime", "java", "bin", "java.exe"), "java");
 
         Publish("1.1.0");
         var second = await Update(Updater());
         Assert.Equal("updated", second.Status);
         Assert.Equal("syrerio.exe 1.1.0", Installed());
         Assert.Equal("syrerio.exe 1.0.0", File.ReadAllText(Path.Combine(second.BackupDirectory!, "syrerio.exe")));
+        Assert.Equal("java", Installed("runtime/java/bin/java.exe"));
+        Assert.False(Directory.Exists(Path.Combine(second.BackupDirectory!, "runtime")));
 
         server.Requests.Clear();
         var again = await Update(Updater());
@@ -99,6 +103,7 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(("1.0.0", first.LauncherExecutable), (restored.Version, restored.LauncherExecutable));
         Assert.Equal("syrerio.exe 1.0.0", Installed());
         Assert.False(Directory.Exists(second.BackupDirectory));
+        Assert.Equal("java", Installed("runtime/java/bin/java.exe"));
     }
 
     [Fact]

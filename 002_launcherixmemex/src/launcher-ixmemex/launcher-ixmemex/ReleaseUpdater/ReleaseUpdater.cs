@@ -10,7 +10,7 @@ namespace HorizonBootstrapper.Updating;
 // Every refusal throws before the installed launcher folder is touched.
 public sealed class ReleaseUpdater(UpdateOptions options, HttpClient httpClient)
 {
-    const string LauncherFolder = "launcher", LauncherExe = "syrerio.exe", IdentityFile = "_horizon-release.json";
+    const string LauncherFolder = "launcher", LauncherExe = "syrerio.exe", IdentityFile = "_horizon-release.json", RuntimeFolder = "runtime";
     static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     public UpdateOptions Options { get; } = options;
     string LauncherDirectory => Path.Combine(Path.GetFullPath(Options.InstallRoot), LauncherFolder);
@@ -56,6 +56,7 @@ public sealed class ReleaseUpdater(UpdateOptions options, HttpClient httpClient)
             }
             try { Directory.Move(staging, launcherDir); }
             catch { if (backup is not null) Directory.Move(backup, launcherDir); throw; }
+            if (backup is not null) KeepRuntime(backup, launcherDir);
             progress("Launcher güncellendi", 95);
             return new UpdateResult("updated", exe, manifest.latestVersion, backup);
         }
@@ -68,8 +69,17 @@ public sealed class ReleaseUpdater(UpdateOptions options, HttpClient httpClient)
         string launcherDir = LauncherDirectory, failed = launcherDir + ".failed-" + Guid.NewGuid().ToString("N");
         if (Directory.Exists(launcherDir)) Directory.Move(launcherDir, failed);
         Directory.Move(result.BackupDirectory, launcherDir);
+        KeepRuntime(failed, launcherDir);
         try { if (Directory.Exists(failed)) Directory.Delete(failed, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         return new UpdateResult("rolled-back", Path.Combine(launcherDir, LauncherExe), ReadVersion(launcherDir) ?? string.Empty);
+    }
+
+    // The bundled Java runtime is installed once into launcher\runtime and is not in a release zip,
+    // so it moves along with every swap of the launcher folder unless the new folder brings its own.
+    static void KeepRuntime(string fromLauncher, string toLauncher)
+    {
+        string from = Path.Combine(fromLauncher, RuntimeFolder), to = Path.Combine(toLauncher, RuntimeFolder);
+        if (Directory.Exists(from) && !Directory.Exists(to)) Directory.Move(from, to);
     }
 
     async Task<byte[]> ReadAsync(Uri uri, long maximumBytes, CancellationToken cancel)
