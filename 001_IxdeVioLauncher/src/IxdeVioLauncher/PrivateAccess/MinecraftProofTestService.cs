@@ -114,7 +114,7 @@ internal static class MinecraftProofTestService
                 root,
                 gameWindowShown);
             status(
-                "Minecraft açıldı. Çok Oyunculu listesinden HorizonCraft'ı seçip Bağlan'a bas.");
+                "Minecraft açıldı. Çok Oyunculu listesinden " + LauncherServerTarget.Name + " sunucusunu seçip Bağlan'a bas.");
             return await bridge.Completion;
         }
         catch
