@@ -185,15 +185,30 @@ public static class ServerListService
     {
         var length = ReadUInt16BE(br);
         var raw = br.ReadBytes(length);
-        return Encoding.UTF8.GetString(raw);
+        // NBT strings are Java modified UTF-8: NUL is C0 80 and each half of a surrogate pair has its own 3-byte form.
+        var text = new StringBuilder(raw.Length);
+        for (var i = 0; i < raw.Length; i++)
+        {
+            int b = raw[i];
+            if (b >= 0xE0) b = ((b & 0x0F) << 12) | ((raw[++i] & 0x3F) << 6) | (raw[++i] & 0x3F);
+            else if (b >= 0xC0) b = ((b & 0x1F) << 6) | (raw[++i] & 0x3F);
+            text.Append((char)b);
+        }
+        return text.ToString();
     }
 
     private static void NbtStringYaz(BinaryWriter bw, string value)
     {
-        var raw = Encoding.UTF8.GetBytes(value);
-        if (raw.Length > ushort.MaxValue) throw new InvalidDataException("NBT string çok uzun.");
-        WriteUInt16BE(bw, (ushort)raw.Length);
-        bw.Write(raw);
+        var raw = new List<byte>(value.Length);
+        foreach (var c in value)
+        {
+            if (c != 0 && c < 0x80) raw.Add((byte)c);
+            else if (c < 0x800) raw.AddRange([(byte)(0xC0 | (c >> 6)), (byte)(0x80 | (c & 0x3F))]);
+            else raw.AddRange([(byte)(0xE0 | (c >> 12)), (byte)(0x80 | ((c >> 6) & 0x3F)), (byte)(0x80 | (c & 0x3F))]);
+        }
+        if (raw.Count > ushort.MaxValue) throw new InvalidDataException("NBT string çok uzun.");
+        WriteUInt16BE(bw, (ushort)raw.Count);
+        bw.Write(raw.ToArray());
     }
 
     private static ushort ReadUInt16BE(BinaryReader br)
