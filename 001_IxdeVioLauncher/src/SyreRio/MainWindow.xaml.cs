@@ -504,6 +504,7 @@ public partial class MainWindow : System.Windows.Window
             string expected = Path.GetFullPath(launcherDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var process in Process.GetProcesses())
             {
+                using var owned = process;
                 try
                 {
                     string? file = process.MainModule?.FileName;
