@@ -1,4 +1,4 @@
-// Packages a release: dotnet run --project 002_launcherixmemex/examples/ReleasePackage -- <payload> <output> <version> [channel]
+// Packages a release: dotnet run --project examples/ReleasePackage -- <payload> <output> <version> [channel]
 using HorizonBootstrapper.Updating;
 
 if (args.Length is < 3 or > 4)
