@@ -1,53 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Controls;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace syrerio
 {
-    public class LauncherConfigResponse
-    {
-        public string? GirisVideosu { get; set; }
-        public string? GirisLogosu { get; set; }
-        public string? SolGorsel { get; set; }
-        public string? ServerDurumArkaplan { get; set; }
-        public List<string>? HeroBanners { get; set; }
-    }
-
-    internal static class LauncherServerTarget
-    {
-        internal static bool IsPrivateTest(string launcherDirectory)
-        {
-            var accessPath = Path.Combine(launcherDirectory, "horizon-game-access.json");
-            if (File.Exists(accessPath))
-            {
-                using var access = JsonDocument.Parse(File.ReadAllText(accessPath));
-                if (access.RootElement.TryGetProperty("mode", out var mode))
-                {
-                    if (mode.GetString() == "private-tunnel") return true;
-                    if (mode.GetString() == "public") return false;
-                }
-                throw new InvalidDataException("Oyun erişim ayarı geçersiz. Launcher paketini kontrol edelim.");
-            }
-            var releasePath = Path.Combine(launcherDirectory, "_horizon-release.json");
-            if (!File.Exists(releasePath)) return false;
-            using var document = JsonDocument.Parse(File.ReadAllText(releasePath));
-            return document.RootElement.TryGetProperty("Channel", out var channel)
-                && channel.GetString() == "horizon-private";
-        }
-        internal static string Address => IsPrivateTest(AppContext.BaseDirectory)
-            ? "127.0.0.1:25570" : "mc.game-server.example:25565";
-        internal static string Name => IsPrivateTest(AppContext.BaseDirectory)
-            ? "ZenleZa (Test)" : "Horizon Network";
-    }
-
     public class LauncherVersionCheckResult
     {
         public bool Success { get; set; }
@@ -165,42 +123,6 @@ namespace syrerio
                 return "0.0.0";
 
             return version;
-        }
-    }
-
-    internal static class LauncherWindowLifecycle
-    {
-        internal static void OpenDashboard(Window login, Window dashboard)
-        {
-            Application.Current.MainWindow = dashboard;
-            dashboard.Show();
-            login.Close();
-        }
-        internal static void HideForPrivateGame(Window owner) => owner.Hide();
-        internal static void Restore(Window owner)
-        {
-            if (!owner.IsVisible) owner.Show();
-            owner.Activate();
-        }
-        internal static void CloseForGame(Window owner, Task gameLifetime)
-        {
-            var app = Application.Current;
-            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var windows = app.Windows.Cast<Window>().ToArray();
-            foreach (var window in windows)
-                window.Close();
-            if (owner is not null && !windows.Contains(owner))
-                owner.Close();
-            _ = ShutdownAfterGameAsync(app, gameLifetime);
-        }
-        private static async Task ShutdownAfterGameAsync(Application app, Task gameLifetime)
-        {
-            try { await gameLifetime; } catch { }
-            if (app.Dispatcher.HasShutdownStarted) return;
-            await app.Dispatcher.InvokeAsync(() =>
-            {
-                if (app.Windows.Count == 0) app.Shutdown();
-            });
         }
     }
 }
