@@ -145,7 +145,7 @@ public partial class MainWindow : System.Windows.Window
 
         string installedExe = Path.Combine(
             installRoot,
-            "SyreRio.exe");
+            PublicLauncherExeName);
 
         string currentExe =
             Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
@@ -197,7 +197,7 @@ public partial class MainWindow : System.Windows.Window
     private static void EnsureShortcuts()
     {
         string installRoot = GetInstallRoot();
-        string installedExe = Path.Combine(installRoot, "SyreRio.exe");
+        string installedExe = Path.Combine(installRoot, PublicLauncherExeName);
 
         if (File.Exists(installedExe))
         {

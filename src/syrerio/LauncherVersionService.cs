@@ -50,7 +50,7 @@ namespace syrerio
             {
             }
 
-            return "1.0.0";
+            return LauncherSettings.LauncherVersion;
         }
 
         public static async Task<LauncherVersionCheckResult> CheckAsync()

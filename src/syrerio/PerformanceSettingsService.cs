@@ -5,7 +5,7 @@ namespace syrerio;
 
 public sealed class PerformanceSettings
 {
-    public int MaxMemoryMb { get; set; } = 4096;
+    public int MaxMemoryMb { get; set; } = LauncherSettings.DefaultMaxMemoryMb;
     public int RenderDistance { get; set; } = 10;
     public int SimulationDistance { get; set; } = 6;
     public bool EnableVSync { get; set; }
@@ -46,7 +46,7 @@ public static class PerformanceSettingsService
 
     public static PerformanceSettings Sanitize(PerformanceSettings settings)
     {
-        settings.MaxMemoryMb = ClampToAllowed(settings.MaxMemoryMb, new[] { 2048, 3072, 4096, 6144, 8192 }, 4096);
+        settings.MaxMemoryMb = ClampToAllowed(settings.MaxMemoryMb, new[] { 2048, 3072, 4096, 6144, 8192 }, LauncherSettings.DefaultMaxMemoryMb);
         settings.RenderDistance = Clamp(settings.RenderDistance, 4, 50);
         settings.SimulationDistance = Clamp(settings.SimulationDistance, 4, 16);
         settings.MaxFps = ClampToAllowed(settings.MaxFps, new[] { 60, 120, 144, 240, 260 }, 120);

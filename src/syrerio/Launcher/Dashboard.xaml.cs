@@ -9,7 +9,7 @@ public partial class Dashboard : Window
     {
         InitializeComponent();
 
-        TxtLauncherSurumu.Text = "Launcher Sürümü: " + LauncherVersionService.GetCurrentVersion() + "   |   Oyun Sürümü: 1.21.11"; AnaIcerikAlani.Content = new AnaSayfa();
+        TxtLauncherSurumu.Text = "Launcher Sürümü: " + LauncherVersionService.GetCurrentVersion() + "   |   Oyun Sürümü: " + LauncherSettings.MinecraftVersion; AnaIcerikAlani.Content = new AnaSayfa();
 
         MenuAnaSayfa.Checked += (s, e) => AnaIcerikAlani.Content = new AnaSayfa();
         MenuAyarlar.Checked += (s, e) => AnaIcerikAlani.Content = new AyarlarSayfasi();
