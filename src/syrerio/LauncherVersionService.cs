@@ -58,9 +58,8 @@ namespace syrerio
             try
             {
                 string localVersion = GetCurrentVersion();
-                string versionUrl = LauncherSettings.LauncherVersionUrl;
 
-                string response = await _httpClient.GetStringAsync(versionUrl);
+                string response = await _httpClient.GetStringAsync(LauncherSettings.LauncherVersionUrl);
 
                 var info = JsonSerializer.Deserialize<LauncherVersionInfo>(response,
                     new JsonSerializerOptions

@@ -85,9 +85,9 @@ static class MinecraftWindowReadiness
                 return true;
             var builder = new System.Text.StringBuilder(256);
             GetClassName(window, builder, builder.Capacity);
-            var visibleGameWindow = IsGameWindowCandidate(
-                    targetPid, pid, true, rect.Right - rect.Left, rect.Bottom - rect.Top, builder.ToString());
-            if (!visibleGameWindow) return true;
+            if (!IsGameWindowCandidate(
+                    targetPid, pid, true, rect.Right - rect.Left, rect.Bottom - rect.Top, builder.ToString()))
+                return true;
             found = window;
             return false;
         }, IntPtr.Zero);

@@ -74,8 +74,7 @@ internal sealed class GameProofService
             if (!response.IsSuccessStatusCode)
                 throw new InvalidOperationException(
                     "Site oyun girişini henüz onaylayamadı. Dosyaların yüklendiğini kontrol etmeliyiz.");
-            string json = await response.Content.ReadAsStringAsync();
-            using var document = JsonDocument.Parse(json);
+            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             var root = document.RootElement;
             if (root.GetProperty("status").GetString() != "success")
                 throw new InvalidOperationException("Oyun giriş belgesi alınamadı.");
